@@ -1,0 +1,8 @@
+namespace ElveLia.Terminal.Nucleo.Contratos.Ponte;
+
+/// <summary>
+/// Lists the Windows printers and serial ports found; either list may be empty.
+/// </summary>
+public sealed record Perifericos(
+    System.Collections.Generic.IReadOnlyList<ImpressoraDoWindows> ImpressorasWindows,
+    System.Collections.Generic.IReadOnlyList<PortaSerial> PortasSerial);

@@ -1,0 +1,6 @@
+namespace ElveLia.Terminal.Nucleo.Contratos.Ponte;
+
+/// <summary>
+/// Reply to a link request; true when the terminal was linked.
+/// </summary>
+public sealed record RespostaDeVinculo(bool Vinculado);
