@@ -40,7 +40,7 @@ public sealed class ProcessadorDaFila
     /// generation and resets all timers.
     /// </summary>
     private long _geracao = long.MinValue;
-    private string _situacao = EstadoDoAgente.NaoVinculado;
+    private string _situacao = SituacoesDoServidor.NaoVinculado;
     private string? _loja;
     private int _balancas;
     private DateTimeOffset _proximoAnuncio;
@@ -112,17 +112,17 @@ public sealed class ProcessadorDaFila
                 situacaoAntes = _situacao;
                 // While the credential is refused, the announce follows its own retry timer
                 // instead of the normal announce interval.
-                deveAnunciar = situacaoAntes == EstadoDoAgente.CredencialRecusada
+                deveAnunciar = situacaoAntes == SituacoesDoServidor.CredencialRecusada
                     ? agora >= _proximaTentativaDeCredencial
                     : agora >= _proximoAnuncio;
             }
-            if (situacaoAntes == EstadoDoAgente.TerminalRevogado)
+            if (situacaoAntes == SituacoesDoServidor.TerminalRevogado)
             {
                 return;
             }
             // With a refused credential and the retry not yet due, nothing else is attempted,
             // configuration included.
-            if (situacaoAntes == EstadoDoAgente.CredencialRecusada && !deveAnunciar)
+            if (situacaoAntes == SituacoesDoServidor.CredencialRecusada && !deveAnunciar)
             {
                 return;
             }
@@ -246,10 +246,10 @@ public sealed class ProcessadorDaFila
             {
                 return new EstadoDoAgente(
                     _opcoes.Versao,
-                    Rodando: false,
+                    Vinculado: false,
                     null,
                     null,
-                    new ServidorNoEstado(EstadoDoAgente.NaoVinculado, null),
+                    new ServidorNoEstado(SituacoesDoServidor.NaoVinculado, null),
                     [],
                     _vinculo.MotivoSemVinculo);
             }
@@ -269,7 +269,7 @@ public sealed class ProcessadorDaFila
                 i.Configuracao.Nome,
                 i.Configuracao.DestinoTipo ?? string.Empty,
                 i.Configuracao.Destino ?? string.Empty,
-                i.FalhasSeguidas > 0 || i.EmEspera is not null ? EstadoDoAgente.Falhando : EstadoDoAgente.Ok,
+                i.FalhasSeguidas > 0 || i.EmEspera is not null ? SituacoesDaImpressora.Falhando : SituacoesDaImpressora.Ok,
                 i.UltimoErro)));
             return new EstadoDoAgente(versao, rodando, identificador, loja, servidor, impressoras, null);
         }
@@ -290,7 +290,7 @@ public sealed class ProcessadorDaFila
                 {
                     // Coming back from a refused credential, the configuration is read right away
                     // instead of waiting for its interval.
-                    if (_situacao == EstadoDoAgente.CredencialRecusada)
+                    if (_situacao == SituacoesDoServidor.CredencialRecusada)
                     {
                         _proximaConfiguracao = agora;
                     }
@@ -311,7 +311,7 @@ public sealed class ProcessadorDaFila
                     // While the credential is refused, a silent server keeps that state and only
                     // pushes the next credential retry out. The agent does not drop to "out", and
                     // this returns false so nothing else runs.
-                    if (_situacao == EstadoDoAgente.CredencialRecusada)
+                    if (_situacao == SituacoesDoServidor.CredencialRecusada)
                     {
                         _proximaTentativaDeCredencial = agora + _opcoes.EsperaComServidorFora;
                         return false;
@@ -421,7 +421,7 @@ public sealed class ProcessadorDaFila
         long geracao;
         using (_trava.EnterScope())
         {
-            if (_situacao != EstadoDoAgente.Ok || _relogio.Agora < _proximaMaquina)
+            if (_situacao != SituacoesDoServidor.Ok || _relogio.Agora < _proximaMaquina)
             {
                 return;
             }
@@ -906,11 +906,11 @@ public sealed class ProcessadorDaFila
             if (!vinculado)
             {
                 // The "not linked" warning is logged only on the transition, not on every call.
-                if (_situacao != EstadoDoAgente.NaoVinculado)
+                if (_situacao != SituacoesDoServidor.NaoVinculado)
                 {
                     _registro.Avisar("O agente nao esta vinculado a nenhum terminal.");
                 }
-                _situacao = EstadoDoAgente.NaoVinculado;
+                _situacao = SituacoesDoServidor.NaoVinculado;
                 LimparEstadoDoVinculo();
                 _geracao = geracao;
                 return false;
@@ -918,10 +918,10 @@ public sealed class ProcessadorDaFila
             // A new generation, or coming back from no link, forgets the printers and shop and
             // sets every timer to now. The new link then announces, reads its configuration and
             // sends the machine list at once.
-            if (geracao != _geracao || _situacao == EstadoDoAgente.NaoVinculado)
+            if (geracao != _geracao || _situacao == SituacoesDoServidor.NaoVinculado)
             {
                 _geracao = geracao;
-                _situacao = EstadoDoAgente.Fora;
+                _situacao = SituacoesDoServidor.Fora;
                 LimparEstadoDoVinculo();
                 _proximoAnuncio = agora;
                 _proximaConfiguracao = agora;
@@ -966,9 +966,9 @@ public sealed class ProcessadorDaFila
     private bool EstaBloqueado()
     {
         string situacao = _situacao;
-        return situacao == EstadoDoAgente.NaoVinculado
-            || situacao == EstadoDoAgente.CredencialRecusada
-            || situacao == EstadoDoAgente.TerminalRevogado;
+        return situacao == SituacoesDoServidor.NaoVinculado
+            || situacao == SituacoesDoServidor.CredencialRecusada
+            || situacao == SituacoesDoServidor.TerminalRevogado;
     }
 
     private bool EstaBloqueadoComTrava()
@@ -986,12 +986,12 @@ public sealed class ProcessadorDaFila
         {
             // Without a link, a late answer from the old link must not bring the state back to Ok.
             // Any other state, refused or revoked included, becomes Ok on a successful answer.
-            if (_situacao == EstadoDoAgente.NaoVinculado)
+            if (_situacao == SituacoesDoServidor.NaoVinculado)
             {
                 return;
             }
-            recuperou = _situacao != EstadoDoAgente.Ok;
-            _situacao = EstadoDoAgente.Ok;
+            recuperou = _situacao != SituacoesDoServidor.Ok;
+            _situacao = SituacoesDoServidor.Ok;
             _ultimoContato = agora;
         }
         if (recuperou)
@@ -1007,12 +1007,12 @@ public sealed class ProcessadorDaFila
         {
             // MarcarFora never overrides not linked, refused or revoked. Those states are only
             // left through a link change or a successful answer.
-            if (_situacao != EstadoDoAgente.Ok && _situacao != EstadoDoAgente.Fora)
+            if (_situacao != SituacoesDoServidor.Ok && _situacao != SituacoesDoServidor.Fora)
             {
                 return;
             }
-            caiu = _situacao == EstadoDoAgente.Ok;
-            _situacao = EstadoDoAgente.Fora;
+            caiu = _situacao == SituacoesDoServidor.Ok;
+            _situacao = SituacoesDoServidor.Fora;
         }
         if (caiu)
         {
@@ -1027,8 +1027,8 @@ public sealed class ProcessadorDaFila
         {
             // The warning is logged only on the transition. Each further refusal just pushes the
             // next retry out again.
-            mudou = _situacao != EstadoDoAgente.CredencialRecusada;
-            _situacao = EstadoDoAgente.CredencialRecusada;
+            mudou = _situacao != SituacoesDoServidor.CredencialRecusada;
+            _situacao = SituacoesDoServidor.CredencialRecusada;
             _proximaTentativaDeCredencial = agora + _opcoes.EsperaComCredencialRecusada;
         }
         if (mudou)
@@ -1042,8 +1042,8 @@ public sealed class ProcessadorDaFila
         bool mudou;
         using (_trava.EnterScope())
         {
-            mudou = _situacao != EstadoDoAgente.TerminalRevogado;
-            _situacao = EstadoDoAgente.TerminalRevogado;
+            mudou = _situacao != SituacoesDoServidor.TerminalRevogado;
+            _situacao = SituacoesDoServidor.TerminalRevogado;
         }
         if (mudou)
         {

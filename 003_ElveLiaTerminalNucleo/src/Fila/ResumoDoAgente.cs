@@ -1,5 +1,3 @@
-using ElveLia.Terminal.Nucleo.Contratos.Local;
-
 namespace ElveLia.Terminal.Nucleo.Fila;
 
 /// <summary>
