@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using ElveLia.Terminal.Agente.Configuracao;
 using ElveLia.Terminal.Nucleo.Balanca;
 using ElveLia.Terminal.Nucleo.Contratos.Ponte;
+using ElveLia.Terminal.Nucleo.Contratos.Servidor;
 using ElveLia.Terminal.Nucleo.Fila;
 using ElveLia.Terminal.Nucleo.Impressao;
 using ElveLia.Terminal.Agente.Adaptadores.Balanca;
@@ -169,7 +170,7 @@ public sealed class AtendenteDaPonte
                 Envelope.Falha(pedido.Id, "SERVIDOR_RECUSOU",
                     "O servidor diz que este terminal foi revogado. Ative o terminal e vincule o agente de novo."),
 
-            DesfechoDoServidor.TokenInvalido =>
+            DesfechoDoServidor.CredencialRecusada =>
                 Envelope.Falha(pedido.Id, "SERVIDOR_RECUSOU",
                     $"O servidor recusou a credencial do agente (HTTP {resultado.Status}). Vincule o agente de novo."),
 

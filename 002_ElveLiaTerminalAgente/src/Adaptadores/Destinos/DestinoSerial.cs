@@ -23,7 +23,7 @@ public sealed class DestinoSerial : IDestinoDeImpressao
         if (!EnderecoDeDestino.TentarLerSerial(destino, out var endereco))
         {
             return Task.FromResult(ResultadoDoEnvio.Falha(
-                MotivoDoEnvio.DestinoErrado,
+                MotivoDoEnvio.DadosInvalidos,
                 $"Destino serial inválido: \"{destino}\". Use COM3 ou COM3:9600."));
         }
 
@@ -32,7 +32,7 @@ public sealed class DestinoSerial : IDestinoDeImpressao
         if (!PortasSeriais.Existe(endereco.Porta))
         {
             return Task.FromResult(ResultadoDoEnvio.Falha(
-                MotivoDoEnvio.PortaInexistente,
+                MotivoDoEnvio.DestinoInexistente,
                 $"A porta {endereco.Porta} não existe neste computador."));
         }
 
@@ -71,20 +71,20 @@ public sealed class DestinoSerial : IDestinoDeImpressao
         {
             // A porta aberta por outro programa responde com acesso negado.
             return ResultadoDoEnvio.Falha(
-                MotivoDoEnvio.PortaEmUso,
+                MotivoDoEnvio.Falhou,
                 $"Outro programa está usando a porta {endereco.Porta}.");
         }
         catch (TimeoutException)
         {
             return ResultadoDoEnvio.Falha(
-                MotivoDoEnvio.EsgotouTempo,
+                MotivoDoEnvio.TempoEsgotado,
                 $"A impressora na {endereco.Porta} não aceitou os dados em {LimiteDeEscrita.TotalSeconds:0} s.");
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
         {
-            // IOException, InvalidOperationException and ArgumentException all report PortaEmUso,
+            // IOException, InvalidOperationException and ArgumentException all report Falhou,
             // the same reason as access denied.
-            return ResultadoDoEnvio.Falha(MotivoDoEnvio.PortaEmUso,
+            return ResultadoDoEnvio.Falha(MotivoDoEnvio.Falhou,
                 $"O Windows recusou a porta {endereco.Porta}: {ex.Message}");
         }
     }

@@ -35,9 +35,9 @@ public sealed class DestinoWindows : IDestinoDeImpressao
         if (impressora is null)
         {
             return SpoolerDoWindows.EhImpressoraInexistente(erro)
-                ? ResultadoDoEnvio.Falha(MotivoDoEnvio.PortaInexistente,
+                ? ResultadoDoEnvio.Falha(MotivoDoEnvio.DestinoInexistente,
                     $"A impressora \"{destino}\" não existe neste Windows.")
-                : ResultadoDoEnvio.Falha(MotivoDoEnvio.PortaEmUso,
+                : ResultadoDoEnvio.Falha(MotivoDoEnvio.Falhou,
                     $"O Windows recusou abrir a impressora \"{destino}\": " +
                     new Win32Exception(erro).Message);
         }
@@ -52,7 +52,7 @@ public sealed class DestinoWindows : IDestinoDeImpressao
             // Dispose before returning, because this exit skips the tracking that would otherwise
             // own the handle.
             impressora.Dispose();
-            return ResultadoDoEnvio.Falha(MotivoDoEnvio.DestinoErrado, recusa);
+            return ResultadoDoEnvio.Falha(MotivoDoEnvio.DadosInvalidos, recusa);
         }
 
         int trabalho;
@@ -65,7 +65,7 @@ public sealed class DestinoWindows : IDestinoDeImpressao
             // The job never reached the queue, so nothing tracks it and the handle is released
             // here.
             impressora.Dispose();
-            return ResultadoDoEnvio.Falha(MotivoDoEnvio.PortaEmUso,
+            return ResultadoDoEnvio.Falha(MotivoDoEnvio.Falhou,
                 "O spooler do Windows recusou o trabalho: " + ex.Message);
         }
         catch

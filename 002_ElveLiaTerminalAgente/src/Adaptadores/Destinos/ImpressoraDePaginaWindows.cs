@@ -21,9 +21,9 @@ public sealed class ImpressoraDePaginaWindows : ISpoolerDePagina
         if (impressora is null)
         {
             falha = SpoolerDoWindows.EhImpressoraInexistente(erro)
-                ? ResultadoDoEnvio.Falha(MotivoDoEnvio.PortaInexistente,
+                ? ResultadoDoEnvio.Falha(MotivoDoEnvio.DestinoInexistente,
                     $"A impressora \"{destino}\" não existe neste Windows.")
-                : ResultadoDoEnvio.Falha(MotivoDoEnvio.PortaEmUso,
+                : ResultadoDoEnvio.Falha(MotivoDoEnvio.Falhou,
                     $"O Windows recusou abrir a impressora \"{destino}\": " +
                     new Win32Exception(erro).Message);
             return null;
@@ -193,7 +193,7 @@ public sealed class ImpressoraDePaginaWindows : ISpoolerDePagina
                 PrepararPasta(arquivoDeSaida);
             }
 
-            return Desenhar(_destino, documento, arquivoDeSaida);
+            return ImpressoraDePaginaWindows.Desenhar(_destino, documento, arquivoDeSaida);
         }
 
         public ITrabalhoNoSpooler Acompanhar(int trabalho)
