@@ -424,7 +424,7 @@ internal sealed class JanelaPrincipal : Form, IAtendenteDaJanela
             ReleaseCapture();
             // Posing as a title-bar press hands the drag loop to Windows, including snapping and
             // multi-monitor moves.
-            SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
+            SendMessage(Handle, WmNcLButtonDown, HtCaption, IntPtr.Zero);
         });
     }
 
@@ -477,7 +477,7 @@ internal sealed class JanelaPrincipal : Form, IAtendenteDaJanela
         if (!_semBorda) { return; }
 
         // Na moldura fina, devolve ao Windows a alça de redimensionar da borda.
-        if (m.Msg == WM_NCHITTEST && Padding != Padding.Empty && (int)m.Result == HTCLIENT)
+        if (m.Msg == WmNcHitTest && Padding != Padding.Empty && (int)m.Result == HtClient)
         {
             // LParam packs signed 16-bit screen coordinates; the short casts keep negative values
             // on monitors left of or above the primary.
@@ -487,7 +487,7 @@ internal sealed class JanelaPrincipal : Form, IAtendenteDaJanela
         }
 
         // Maximizada sem borda fora da tela cheia: limita à área de trabalho do monitor.
-        if (m.Msg == WM_GETMINMAXINFO && !_telaCheia)
+        if (m.Msg == WmGetMinMaxInfo && !_telaCheia)
         { LimitarMaximizadoAAreaDeTrabalho(m.LParam, Screen.FromHandle(Handle)); }
     }
 }

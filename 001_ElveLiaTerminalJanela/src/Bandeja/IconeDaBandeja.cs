@@ -1,4 +1,6 @@
 using System;
+using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ElveLia.Terminal.Janela.Ponte;
@@ -120,7 +122,7 @@ internal sealed class IconeDaBandeja : IDisposable
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the menu items
             // and NotifyIcon require.
             RespostaDaPonte resposta = await _pipe
-                .PerguntarAsync(NovoPedido("agente.estado"), TempoDoPipe)
+                .PerguntarAsync(NovoPedido("agente.estado"), TempoDoPipe, CancellationToken.None)
                 .ConfigureAwait(true);
 
             (string servidor, string impressoras) =
@@ -129,12 +131,12 @@ internal sealed class IconeDaBandeja : IDisposable
             _servidor.Text = servidor;
             _impressoras.Text = impressoras;
 
-            // 127 caracteres é o teto do NotifyIcon: o texto é cortado ali, e
-            // o título vem inteiro ANTES dos números.
+            // 63 caracteres é o teto do NotifyIcon no .NET Framework (e no Mono): o texto é
+            // cortado ali, e o título vem inteiro ANTES dos números.
             string dica = $"{_titulo}\n{servidor}\n{impressoras}";
-            // A 200-character text keeps only its first 127, so a long title pushes the printer
+            // A 100-character text keeps only its first 63, so a long title pushes the printer
             // line out first.
-            _icone.Text = dica.Length <= 127 ? dica : dica[..127];
+            _icone.Text = dica.Length <= 63 ? dica : dica[..63];
         }
         catch (Exception e)
         {
@@ -159,7 +161,7 @@ internal sealed class IconeDaBandeja : IDisposable
         try
         {
             RespostaDaPonte resposta = await _pipe
-                .PerguntarAsync(NovoPedido("agente.reiniciar"), TempoDoPipe)
+                .PerguntarAsync(NovoPedido("agente.reiniciar"), TempoDoPipe, CancellationToken.None)
                 .ConfigureAwait(true);
 
             // A response with Ok false but no Erro falls back to the generic message.

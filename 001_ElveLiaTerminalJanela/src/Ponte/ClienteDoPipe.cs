@@ -27,7 +27,7 @@ internal sealed class ClienteDoPipe
 	{
 		using var limite = CancellationTokenSource.CreateLinkedTokenSource(ct);
 		limite.CancelAfter(tempo);
-		await using var pipe = new NamedPipeClientStream(".", _nomeDoPipe, PipeDirection.InOut,
+		using var pipe = new NamedPipeClientStream(".", _nomeDoPipe, PipeDirection.InOut,
 			PipeOptions.Asynchronous);
 		// A cancellation from the linked timeout becomes AGENTE_FORA; one from the caller's own
 		// token is rethrown.
@@ -95,7 +95,8 @@ internal sealed class ClienteDoPipe
 			using var atual = WindowsIdentity.GetCurrent();
 			return dono == atual.User;
 		}
-		catch (Exception ex) when (ex is UnauthorizedAccessException or InvalidOperationException or IOException)
+		catch (Exception ex) when (ex is UnauthorizedAccessException or InvalidOperationException or IOException
+			or PlatformNotSupportedException)
 		{
 			return false;
 		}

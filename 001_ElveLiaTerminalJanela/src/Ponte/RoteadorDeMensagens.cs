@@ -54,12 +54,12 @@ internal sealed class RoteadorDeMensagens
 					new PedidoDaPonte(Guid.NewGuid().ToString("N"), "agente.estado", null),
 					TempoDoEstado,
 					ct).ConfigureAwait(true);
-				// Window status is always returned; an agent failure only leaves Produto null
+				// Window status is always returned; an agent failure only leaves Agente null
 				// instead of failing the request.
 				return Envelope.Sucesso(pedido.Id, new EstadoDoTerminal(
 					Janela: new JanelaNoEstado(_versaoDaJanela, _janela.EmTelaCheia, _janela.Molde,
 						_janela.Maximizada),
-					Produto: resposta.Ok ? resposta.Dados : null));
+					Agente: resposta.Ok ? resposta.Dados : null));
 
 			// These types are reserved for the agent side, so they are refused here even though
 			// the default branch would forward them.
