@@ -64,10 +64,10 @@ public static class ServidorElveLia
             var ate = DateTimeOffset.Now + TimeSpan.FromSeconds(Math.Clamp(espera ?? 0, 0, 60));
             while (true)
             {
-                List<PedidoDeLeituraDaBalanca>? entregues = null;
                 var resposta = estado.Autenticado(r, t =>
                 {
-                    entregues = estado.EntregarLeituras(t);
+                    var entregues = estado.EntregarLeituras(t);
+                    // null: ainda não há pedido e a espera não acabou; a volta seguinte olha de novo.
                     return entregues.Count > 0 || DateTimeOffset.Now >= ate ? Results.Ok(new PedidosDeLeituraDaBalanca(entregues)) : null!;
                 });
                 if (resposta is not null) return resposta;
