@@ -8,14 +8,7 @@ namespace ElveLia.Terminal.Nucleo.Comum;
 public static class Enderecos
 {
     /// <summary>A origem do endereço, ou null quando ele não é um endereço aceito.</summary>
-    public static string? OrigemDe(string? url)
-    {
-        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri))
-            return null;
-        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
-            return null;
-        return $"{uri.Scheme}://{uri.Host}{(uri.IsDefaultPort ? "" : ":" + uri.Port)}".ToLowerInvariant();
-    }
+    public static string? OrigemDe(string? url) => Aceito(url) is { } uri ? Origem(uri) : null;
 
     /// <summary>True quando a origem do endereço é uma das origens dadas.</summary>
     public static bool OrigemPermitida(string? url, IEnumerable<string>? origens)
@@ -25,13 +18,8 @@ public static class Enderecos
     }
 
     /// <summary>O endereço da API normalizado (só a origem), ou null com caminho, query ou fragmento.</summary>
-    public static string? NormalizarApi(string? api)
-    {
-        var origem = OrigemDe(api);
-        if (origem is null || !Uri.TryCreate(api!.Trim(), UriKind.Absolute, out var uri))
-            return null;
-        return uri.AbsolutePath == "/" && uri.Query.Length == 0 && uri.Fragment.Length == 0 ? origem : null;
-    }
+    public static string? NormalizarApi(string? api) =>
+        Aceito(api) is { AbsolutePath: "/", Query.Length: 0, Fragment.Length: 0 } uri ? Origem(uri) : null;
 
     /// <summary>True quando a API, normalizada, é uma das permitidas.</summary>
     public static bool ApiPermitida(string? api, IEnumerable<string>? permitidas)
@@ -39,4 +27,15 @@ public static class Enderecos
         var normalizada = NormalizarApi(api);
         return normalizada is not null && permitidas is not null && permitidas.Any(p => NormalizarApi(p) == normalizada);
     }
+
+    /// <summary>O endereço lido, quando é https, ou http desta máquina.</summary>
+    private static Uri? Aceito(string? url) =>
+        !string.IsNullOrWhiteSpace(url)
+        && Uri.TryCreate(url!.Trim(), UriKind.Absolute, out var uri)
+        && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
+            ? uri
+            : null;
+
+    private static string Origem(Uri uri) =>
+        $"{uri.Scheme}://{uri.Host}{(uri.IsDefaultPort ? "" : ":" + uri.Port)}".ToLowerInvariant();
 }
