@@ -1,8 +1,9 @@
 // Substituto do runtime do Edge WebView2 (um navegador) fora do Windows: não é um navegador. O controle busca a
 // página por HTTP e mostra o texto dela; NavigateToString mostra a página dada. Cada linha da entrada padrão é
-// uma mensagem que a página mostrada manda (WebMessageReceived), e PostWebMessageAsJson escreve a mensagem na
-// saída padrão e a mostra. As navegações disparam NavigationStarting e NavigationCompleted com o resultado de
-// verdade: o status HTTP, ou o erro de uma conexão recusada.
+// uma mensagem que a página mostrada manda (WebMessageReceived), menos a linha `_blank <endereço>`, que é um link
+// com target="_blank" clicado na página (NewWindowRequested com o endereço). PostWebMessageAsJson escreve a
+// mensagem na saída padrão e a mostra. As navegações disparam NavigationStarting e NavigationCompleted com o
+// resultado de verdade: o status HTTP, ou o erro de uma conexão recusada.
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -145,6 +146,10 @@ namespace Microsoft.Web.WebView2.Core
         internal void Receber(string json) =>
             WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, json));
 
+        /// <summary>Um link com target="_blank" clicado na página mostrada; sem Handled, nada se abre aqui.</summary>
+        internal void PedirNovaJanela(string uri) =>
+            NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(uri));
+
         private ulong Comecar(string uri)
         {
             var id = ++_ultimaNavegacao;
@@ -167,6 +172,8 @@ namespace Microsoft.Web.WebView2.WinForms
     /// <summary>O controle: uma caixa de texto com o que a página mostra.</summary>
     public class WebView2 : Control
     {
+        private const string LinkEmNovaJanela = "_blank ";
+
         private readonly TextBox _tela = new()
         {
             Multiline = true,
@@ -179,6 +186,9 @@ namespace Microsoft.Web.WebView2.WinForms
         public WebView2()
         {
             Controls.Add(_tela);
+            // O TextBox do Mono volta à altura de uma linha quando cria o identificador, depois do evento HandleCreated:
+            // o Dock é refeito em seguida, para a página encher o controle desde a primeira vez que aparece.
+            _tela.HandleCreated += (_, _) => BeginInvoke(new Action(PerformLayout));
             _tela.KeyDown += (_, e) => OnKeyDown(e);
         }
 
@@ -195,7 +205,11 @@ namespace Microsoft.Web.WebView2.WinForms
                     for (string? linha; (linha = Console.In.ReadLine()) is not null;)
                     {
                         var mensagem = linha;
-                        if (mensagem.Trim().Length > 0 && IsHandleCreated)
+                        if (mensagem.Trim().Length == 0 || !IsHandleCreated)
+                            continue;
+                        if (mensagem.StartsWith(LinkEmNovaJanela, StringComparison.Ordinal))
+                            BeginInvoke(new Action(() => nucleo.PedirNovaJanela(mensagem.Substring(LinkEmNovaJanela.Length).Trim())));
+                        else
                             BeginInvoke(new Action(() => nucleo.Receber(mensagem)));
                     }
                 }) { IsBackground = true };
