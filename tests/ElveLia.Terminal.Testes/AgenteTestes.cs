@@ -11,10 +11,10 @@ namespace ElveLia.Terminal.Testes;
 
 public class AgenteTestes
 {
-    private static OpcoesDoAgente Opcoes(params string[] apis) => new()
+    internal static OpcoesDoAgente Opcoes(IReadOnlyList<string> apis, string? pastaDeDados = null) => new()
     {
         ApiPermitidas = apis,
-        PastaDeDados = Directory.CreateTempSubdirectory("agente-").FullName,
+        PastaDeDados = pastaDeDados ?? Directory.CreateTempSubdirectory("agente-").FullName,
         PastaRestrita = false,
         Versao = "1.0.0",
     };
@@ -22,8 +22,12 @@ public class AgenteTestes
     internal static AtendenteDaPonte Atendente(params string[] apis) =>
         new MontagemDoAgente(Opcoes(apis), NullLoggerFactory.Instance).Atendente;
 
-    internal static async Task<RespostaDaPonte> PerguntarAsync(AtendenteDaPonte atendente, string tipo, string? dados = null) =>
-        await atendente.AtenderAsync($$"""{"wss":1,"id":"t1","tipo":"{{tipo}}"{{(dados is null ? "" : ",\"dados\":" + dados)}}}""", CancellationToken.None);
+    /// <summary>A linha de um pedido da ponte, como a página manda.</summary>
+    internal static string Pedido(string tipo, string? dados = null) =>
+        $$"""{"wss":1,"id":"t1","tipo":"{{tipo}}"{{(dados is null ? "" : ",\"dados\":" + dados)}}}""";
+
+    internal static Task<RespostaDaPonte> PerguntarAsync(AtendenteDaPonte atendente, string tipo, string? dados = null) =>
+        atendente.AtenderAsync(Pedido(tipo, dados), CancellationToken.None);
 
     /// <summary>Uma impressora de rede de teste no loopback: devolve a porta e o que ela receber.</summary>
     internal static (int Porta, Task<byte[]> Recebido) ImpressoraDeRede()
@@ -93,10 +97,7 @@ public class AgenteTestes
     [Fact]
     public async Task TesteLocalSemNinguemNaPortaFalha()
     {
-        var livre = new TcpListener(IPAddress.Loopback, 0);
-        livre.Start();
-        var fechada = ((IPEndPoint)livre.LocalEndpoint).Port;
-        livre.Stop();
+        var fechada = ServidorHttpTestes.PortaLivre();
 
         var resposta = await PerguntarAsync(Atendente(), "impressora.testar_local", $$"""{"destino_tipo":"REDE","destino":"127.0.0.1:{{fechada}}","perfil":"ESCPOS"}""");
 

@@ -31,7 +31,7 @@ public class JanelaTestes
         _roteador = new RoteadorDeMensagens(new ClienteDoPipe("ElveLia.Terminal.Testes.SemAgente"), "1.0.0", _janela);
 
     private Task<RespostaDaPonte> PedirAsync(string tipo, string? dados = null) =>
-        _roteador.AtenderAsync($$"""{"wss":1,"id":"j1","tipo":"{{tipo}}"{{(dados is null ? "" : ",\"dados\":" + dados)}}}""", CancellationToken.None);
+        _roteador.AtenderAsync(AgenteTestes.Pedido(tipo, dados), CancellationToken.None);
 
     [Fact]
     public async Task PedidosDaJanelaMudamAJanela()

@@ -11,12 +11,12 @@ public class ProcessadorDaFilaTestes
     private readonly RelogioDeTeste _relogio = new();
     private readonly ConfirmacoesEmMemoria _confirmacoes = new();
 
-    private ProcessadorDaFila Novo() => new(_servidor, new DestinosDeImpressao([_destino]), new VinculoDeTeste(),
+    private ProcessadorDaFila Novo(IVinculoAtual? vinculo = null) => new(_servidor, new DestinosDeImpressao([_destino]), vinculo ?? new VinculoDeTeste(),
         _relogio, new RegistroDeTeste(), new OpcoesDoProcessador { Versao = "1.0.0" }, _confirmacoes);
 
     private static TrabalhoNaFila Trabalho(string id) => new(id, "IMP-1", "PEDIDO", "Pedido " + id, 1, 0, null, null, false);
 
-    private static async Task CicloAsync(ProcessadorDaFila processador)
+    internal static async Task CicloAsync(ProcessadorDaFila processador)
     {
         await processador.ExecutarCicloAsync(CancellationToken.None);
         await processador.AguardarOciosoAsync();
@@ -98,8 +98,7 @@ public class ProcessadorDaFilaTestes
     [Fact]
     public async Task SemVinculoSoDizAVersaoEOMotivo()
     {
-        var processador = new ProcessadorDaFila(_servidor, new DestinosDeImpressao([_destino]), new VinculoDeTeste { Vinculado = false },
-            _relogio, new RegistroDeTeste(), new OpcoesDoProcessador { Versao = "1.0.0" });
+        var processador = Novo(new VinculoDeTeste { Vinculado = false });
 
         await CicloAsync(processador);
 

@@ -10,7 +10,7 @@ namespace ElveLia.Terminal.Testes;
 
 public class ServidorHttpTestes
 {
-    private static int PortaLivre()
+    internal static int PortaLivre()
     {
         var escuta = new TcpListener(IPAddress.Loopback, 0);
         escuta.Start();

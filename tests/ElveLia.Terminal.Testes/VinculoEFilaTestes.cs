@@ -38,13 +38,7 @@ public sealed class VinculoEFilaTestes : IAsyncLifetime
 
     public async Task DisposeAsync() => await _servidor.DisposeAsync();
 
-    private MontagemDoAgente Agente() => new(new OpcoesDoAgente
-    {
-        ApiPermitidas = [_api],
-        PastaDeDados = Directory.CreateTempSubdirectory("agente-").FullName,
-        PastaRestrita = false,
-        Versao = "1.0.0",
-    }, NullLoggerFactory.Instance);
+    private MontagemDoAgente Agente() => new(AgenteTestes.Opcoes([_api]), NullLoggerFactory.Instance);
 
     private static Task<Nucleo.Contratos.Ponte.RespostaDaPonte> VincularAsync(MontagemDoAgente agente, string api, string token) =>
         AgenteTestes.PerguntarAsync(agente.Atendente, "agente.vincular", $$"""{"token":"{{token}}","api":"{{api}}","identificador":"CAIXA-01"}""");
@@ -55,12 +49,6 @@ public sealed class VinculoEFilaTestes : IAsyncLifetime
     private async Task<string> NovoTrabalhoAsync(object trabalho) =>
         (await (await _http.PostAsJsonAsync(_api + "/teste/impressoras/IMP-REDE/trabalhos", trabalho)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
 
-    private static async Task CicloAsync(MontagemDoAgente agente)
-    {
-        await agente.Processador.ExecutarCicloAsync(CancellationToken.None);
-        await agente.Processador.AguardarOciosoAsync();
-    }
-
     [Fact]
     public async Task VinculaComOTokenEGuardaACredencial()
     {
@@ -70,17 +58,10 @@ public sealed class VinculoEFilaTestes : IAsyncLifetime
         Assert.Equal("API_NAO_PERMITIDA", (await VincularAsync(agente, "https://golpe.com", "tok-1")).Erro!.Codigo);
         Assert.True((await VincularAsync(agente, _api, "tok-1")).Ok);
         // O agente.json guardado é lido de volta num início novo.
-        var relido = new ArmazemDaCredencial(OpcoesDe(agente), NullLogger<ArmazemDaCredencial>.Instance);
+        var relido = new ArmazemDaCredencial(AgenteTestes.Opcoes([_api], Path.GetDirectoryName(agente.Credencial.CaminhoDoArquivo)),
+            NullLogger<ArmazemDaCredencial>.Instance);
         Assert.Equal(new Credencial(_api, "CAIXA-01", "tok-1"), relido.CredencialAtual());
     }
-
-    private OpcoesDoAgente OpcoesDe(MontagemDoAgente agente) => new()
-    {
-        ApiPermitidas = [_api],
-        PastaDeDados = Path.GetDirectoryName(agente.Credencial.CaminhoDoArquivo)!,
-        PastaRestrita = false,
-        Versao = "1.0.0",
-    };
 
     [Fact]
     public async Task TrabalhoDaFilaSaiNaImpressoraEFicaImpresso()
@@ -89,7 +70,7 @@ public sealed class VinculoEFilaTestes : IAsyncLifetime
         Assert.True((await VincularAsync(agente, _api, "tok-1")).Ok);
         var id = await NovoTrabalhoAsync(new { conteudo = "Pedido 12", vias = 2, abrir_gaveta = true });
 
-        await CicloAsync(agente);
+        await ProcessadorDaFilaTestes.CicloAsync(agente.Processador);
 
         Assert.Equal("IMPRESSO", (await TrabalhoAsync(id)).GetProperty("situacao").GetString());
         var impresso = Encoding.Latin1.GetString(await _recebido);
@@ -107,7 +88,7 @@ public sealed class VinculoEFilaTestes : IAsyncLifetime
         await _recebido;
         var id = await NovoTrabalhoAsync(new { conteudo = "Pedido 13" });
 
-        await CicloAsync(agente);
+        await ProcessadorDaFilaTestes.CicloAsync(agente.Processador);
 
         var trabalho = await TrabalhoAsync(id);
         Assert.Equal("PENDENTE", trabalho.GetProperty("situacao").GetString());
