@@ -175,6 +175,8 @@ internal sealed class IconeDaBandeja : IDisposable
         }
         catch (Exception e)
         {
+            // A timeout or a pipe failure comes back as a failed envelope and shows the balloon
+            // above; only the unexpected reaches this trace.
             System.Diagnostics.Trace.TraceWarning(
                 "Nao foi possivel pedir o reinicio do agente: " + e.Message);
         }

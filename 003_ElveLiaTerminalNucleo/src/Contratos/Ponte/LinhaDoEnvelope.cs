@@ -24,6 +24,8 @@ public static class LinhaDoEnvelope
                 break;
 
             // The newline itself is never stored, so the returned text excludes it.
+            // Each connection carries one line each way (ServidorDoPipe, ClienteDoPipe), so what
+            // follows the newline in the chunk is never a request of its own.
             int fim = Array.IndexOf(buffer, (byte)'\n', 0, lidos);
             acumulado.Write(buffer, 0, fim >= 0 ? fim : lidos);
             // The limit is checked after each chunk, so up to 262144 bytes (256 * 1024) are
