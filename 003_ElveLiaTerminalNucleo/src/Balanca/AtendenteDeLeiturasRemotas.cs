@@ -12,7 +12,7 @@ namespace ElveLia.Terminal.Nucleo.Balanca;
 // As leituras rodam em série, cada uma com seu próprio timeout na porta.
 //
 // Com o terminal desvinculado, o atendente dorme em vez de gravar aviso a cada pulso. Nunca
-// lança. (C-11/C-15, §5.2, RF-43)
+// lança.
 public sealed class AtendenteDeLeiturasRemotas
 {
     private readonly IServidorDoAgente _servidor;

@@ -6,7 +6,7 @@ namespace ElveLia.Terminal.Nucleo.Balanca;
 // quem decide erro, e qual tela o caixa vê, é a consulta.
 public readonly record struct LeituraDaBalanca(SituacaoDaBalanca Situacao, int Gramas)
 {
-    // Contrato da leitura remota: o valor da leitura estável (RF-306).
+    // Contrato da leitura remota: o valor da leitura estável.
     public const string SituacaoEstavel = "ESTAVEL";
 
     // Número invariante sempre: este é o valor gravado no Servidor. Gramas negativos são recusados.

@@ -2,7 +2,7 @@ using ElveLia.Terminal.Nucleo.Fila;
 
 namespace ElveLia.Terminal.Nucleo.Balanca;
 
-// Ajuste das voltas de leitura remota (§9.4; RF-43/44): quanto dura a espera do long-poll, quanto
+// Ajuste das voltas de leitura remota: quanto dura a espera do long-poll, quanto
 // esperar quando não há vínculo/a credencial é recusada, quanto esperar quando o Servidor recusa,
 // e a escada de espera quando não há rede. Valores padrão.
 public sealed record OpcoesDasLeiturasRemotas

@@ -1,6 +1,6 @@
 namespace ElveLia.Terminal.Nucleo.Balanca;
 
-// C-15: o nome do PESO_PROTOCOLO viaja pelo cadastro e pelas leituras remotas. Quem lê a serial é a
+// O nome do PESO_PROTOCOLO viaja pelo cadastro e pelas leituras remotas. Quem lê a serial é a
 // estação, então ela resolve o nome aqui.
 public static class ProtocolosDeBalanca
 {
