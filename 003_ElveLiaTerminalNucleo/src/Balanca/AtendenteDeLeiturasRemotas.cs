@@ -1,4 +1,5 @@
 using ElveLia.Terminal.Nucleo.Comum;
+using ElveLia.Terminal.Nucleo.Contratos.Ponte;
 using ElveLia.Terminal.Nucleo.Contratos.Servidor;
 using ElveLia.Terminal.Nucleo.Fila;
 
@@ -128,7 +129,7 @@ public sealed class AtendenteDeLeiturasRemotas
         if (string.IsNullOrWhiteSpace(item.Porta))
         {
             return Falha(
-                "DADOS_INVALIDOS",
+                CodigosDeErro.DadosInvalidos,
                 "A balança está cadastrada sem porta no computador onde ela está ligada. "
                 + "Corrija o cadastro do terminal.");
         }
@@ -137,7 +138,7 @@ public sealed class AtendenteDeLeiturasRemotas
         if (protocolo is null)
         {
             return Falha(
-                "PROTOCOLO_DESCONHECIDO",
+                CodigosDeErro.ProtocoloDesconhecido,
                 $"O ElveLia Terminal onde a balança está ligada não conhece o protocolo "
                 + $"\"{item.Protocolo}\". Atualize o ElveLia Terminal naquele computador.");
         }
@@ -147,14 +148,14 @@ public sealed class AtendenteDeLeiturasRemotas
         // instead of an exception from the serial port.
         if (velocidade is <= 0 or > 1_000_000)
         {
-            return Falha("DADOS_INVALIDOS", $"Velocidade da porta inválida: {velocidade}.");
+            return Falha(CodigosDeErro.DadosInvalidos, $"Velocidade da porta inválida: {velocidade}.");
         }
 
         var consulta = await _leitor.LerAsync(item.Porta, protocolo, velocidade, ct)
             .ConfigureAwait(false);
         return consulta.Leitura is { } leitura
             ? ResultadoDaLeituraRemota.Peso(leitura.Kg)
-            : Falha(consulta.Codigo ?? "ERRO_INTERNO", consulta.Mensagem ?? "A balança não respondeu.");
+            : Falha(consulta.Codigo ?? CodigosDeErro.ErroInterno, consulta.Mensagem ?? "A balança não respondeu.");
     }
 
     private async Task ResponderAsync(

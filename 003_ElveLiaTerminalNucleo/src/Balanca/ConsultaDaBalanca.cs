@@ -1,4 +1,5 @@
 using ElveLia.Terminal.Nucleo.Comum;
+using ElveLia.Terminal.Nucleo.Contratos.Ponte;
 
 namespace ElveLia.Terminal.Nucleo.Balanca;
 
@@ -51,7 +52,7 @@ public sealed class ConsultaDaBalanca
                 // it sent something the protocol could not parse.
                 return lidos == 0
                     ? ResultadoDaConsulta.Falha(
-                        "BALANCA_SEM_RESPOSTA",
+                        CodigosDeErro.BalancaSemResposta,
                         "A balança não respondeu em 1 s. Espere o prato parar e confira se ela está zerada — "
                         + "balançando ou abaixo de zero ela fica muda. Se continuar, confira o cabo, o protocolo "
                         + "PRT5 e a velocidade (C-15).")
@@ -68,12 +69,12 @@ public sealed class ConsultaDaBalanca
 
                 case SituacaoDaBalanca.Negativo:
                     return ResultadoDaConsulta.Falha(
-                        "BALANCA_NEGATIVO",
+                        CodigosDeErro.BalancaNegativo,
                         "A balança está abaixo de zero. Tire o peso e zere a balança.");
 
                 case SituacaoDaBalanca.Sobrecarga:
                     return ResultadoDaConsulta.Falha(
-                        "BALANCA_SOBRECARGA",
+                        CodigosDeErro.BalancaSobrecarga,
                         "O peso está acima da capacidade da balança.");
             }
 
@@ -82,7 +83,7 @@ public sealed class ConsultaDaBalanca
             if (_relogio.Agora - inicio >= JanelaDeEstabilizacao)
             {
                 return ResultadoDaConsulta.Falha(
-                    "BALANCA_INSTAVEL",
+                    CodigosDeErro.BalancaInstavel,
                     "O peso não estabilizou. Espere o prato parar e leia de novo.");
             }
 
@@ -124,6 +125,6 @@ public sealed class ConsultaDaBalanca
 
     private static ResultadoDaConsulta RespostaInvalida() =>
         ResultadoDaConsulta.Falha(
-            "BALANCA_RESPOSTA_INVALIDA",
+            CodigosDeErro.BalancaRespostaInvalida,
             "A balança respondeu algo fora do protocolo PRT5. Confira a velocidade da porta.");
 }

@@ -10,7 +10,7 @@ public static class ProtocolosDeBalanca
     /// </summary>
     public static IProtocoloDeBalanca? Obter(string? nome) => nome switch
     {
-        "TOLEDO_PRT5" => ProtocoloToledoPrt5.Instancia,
+        ProtocoloToledoPrt5.NomeDoProtocolo => ProtocoloToledoPrt5.Instancia,
         _ => null,
     };
 }

@@ -25,10 +25,10 @@ public static class ClassificadorDeStatus
     public static DesfechoDoServidor Classificar(int status, string? codigo = null) => status switch
     {
         >= 200 and < 300 => DesfechoDoServidor.Sucesso,
-        403 when codigo == "TERMINAL_REVOGADO" => DesfechoDoServidor.TerminalRevogado,
-        403 when codigo == "IMPRESSORA_DE_OUTRO_TERMINAL" => DesfechoDoServidor.ImpressoraDeOutroTerminal,
+        403 when codigo == CodigosDoServidor.TerminalRevogado => DesfechoDoServidor.TerminalRevogado,
+        403 when codigo == CodigosDoServidor.ImpressoraDeOutroTerminal => DesfechoDoServidor.ImpressoraDeOutroTerminal,
         401 or 403 => DesfechoDoServidor.CredencialRecusada,
-        404 when codigo == "NAO_ENCONTRADO" => DesfechoDoServidor.NaoEncontrado,
+        404 when codigo == CodigosDoServidor.NaoEncontrado => DesfechoDoServidor.NaoEncontrado,
         404 => DesfechoDoServidor.Fora,
         409 => DesfechoDoServidor.Conflito,
         408 or 429 => DesfechoDoServidor.Fora,

@@ -70,7 +70,7 @@ public static class ConferenciaDoVinculoGuardado
         // The message names both the stored API and the allowed ones so the operator can see the
         // mismatch.
         return new MotivoSemVinculo(
-            "API_NAO_PERMITIDA",
+            MotivosSemVinculo.ApiNaoPermitida,
             $"O vínculo guardado aponta para {api}{quem}, e este agente {atendidas}. " +
             "Vincule o agente a este terminal.");
     }

@@ -807,7 +807,7 @@ public sealed class ProcessadorDaFila
         {
             case DesfechoDoServidor.Sucesso:
                 MarcarContato(agora);
-                if (string.Equals(resposta.Corpo?.Situacao, "ERRO", StringComparison.Ordinal))
+                if (string.Equals(resposta.Corpo?.Situacao, SituacoesDoTrabalho.Erro, StringComparison.Ordinal))
                 {
                     _registro.Avisar($"O trabalho {trabalhoId} bateu o teto de tentativas e ficou em ERRO: agora e decisao humana.");
                 }
@@ -1097,7 +1097,9 @@ public sealed class ProcessadorDaFila
     {
         // 297 characters plus "..." makes exactly 300. Text of 300 characters or fewer is left as
         // it is.
-        return mensagem.Length <= 300 ? mensagem : mensagem[..297] + "...";
+        return mensagem.Length <= OpcoesDoProcessador.TamanhoMaximoDaMensagem
+            ? mensagem
+            : mensagem[..(OpcoesDoProcessador.TamanhoMaximoDaMensagem - 3)] + "...";
     }
 
     private static string Descrever(int? status, string? detalhe)

@@ -24,16 +24,16 @@ public static class ResumoDoAgente
         // Unknown statuses are shown as sent rather than hidden.
         var servidor = estado.Servidor.Situacao switch
         {
-            "OK"                 => "Servidor: conectado",
-            "FORA"               => "Servidor: sem conexão",
-            "CREDENCIAL_RECUSADA" => "Servidor: credencial recusada",
-            "TERMINAL_REVOGADO"  => "Servidor: terminal revogado",
-            _                    => $"Servidor: {estado.Servidor.Situacao}"
+            SituacoesDoServidor.Ok => "Servidor: conectado",
+            SituacoesDoServidor.Fora => "Servidor: sem conexão",
+            SituacoesDoServidor.CredencialRecusada => "Servidor: credencial recusada",
+            SituacoesDoServidor.TerminalRevogado => "Servidor: terminal revogado",
+            _ => $"Servidor: {estado.Servidor.Situacao}"
         };
 
         var total = estado.Impressoras.Count;
         // Only "FALHANDO" counts as failing; every other printer status is counted as OK.
-        var falhando = estado.Impressoras.Count(i => i.Situacao == "FALHANDO");
+        var falhando = estado.Impressoras.Count(i => i.Situacao == SituacoesDaImpressora.Falhando);
         // Example: 3 printers with 1 failing gives "2 impressoras OK, 1 falhando".
         var impressoras = total == 0
             ? "Nenhuma impressora neste terminal"

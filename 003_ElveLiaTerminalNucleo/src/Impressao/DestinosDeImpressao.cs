@@ -27,7 +27,7 @@ public sealed class DestinosDeImpressao
 
         // The type is checked before the page printer, so a serial or network request gets the
         // ESC/POS message even when page printing is missing.
-        if (!string.Equals(tipo, "WINDOWS", StringComparison.Ordinal))
+        if (!string.Equals(tipo, TiposDeDestino.Windows, StringComparison.Ordinal))
         {
             return Task.FromResult(ResultadoDoEnvio.Falha(MotivoDoEnvio.DadosInvalidos,
                 "A impressora comum (página) só sai por uma impressora do Windows. Para porta serial ou " +

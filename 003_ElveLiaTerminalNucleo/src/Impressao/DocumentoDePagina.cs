@@ -50,7 +50,7 @@ public static class RenderizadorDePagina
         }
 
         // The copy count is forced into 1 to 5. For example, 0 becomes 1 and 8 becomes 5.
-        var vias = Math.Clamp(documento.Vias, 1, 5);
+        var vias = Math.Clamp(documento.Vias, RenderizadorEscPos.MinimoDeVias, RenderizadorEscPos.MaximoDeVias);
         if (documento.TemLinhas)
         {
             // O caminho estruturado: as linhas chegam prontas e com estilo por linha, e a segunda via
@@ -65,7 +65,7 @@ public static class RenderizadorDePagina
             for (var via = 0; via < vias; via++)
             {
                 viasPorEntrada.Add(documento.SegundaVia
-                    ? ["*** SEGUNDA VIA ***", .. linhas]
+                    ? [RenderizadorEscPos.FaixaDeSegundaVia, .. linhas]
                     : linhas);
                 // The style list gets the same extra first entry as the lines, keeping the
                 // line-to-style indices aligned.
@@ -85,7 +85,7 @@ public static class RenderizadorDePagina
         for (var via = 0; via < vias; via++)
         {
             viasAntigas.Add(documento.SegundaVia
-                ? ["*** SEGUNDA VIA ***", .. linhasDoTexto]
+                ? [RenderizadorEscPos.FaixaDeSegundaVia, .. linhasDoTexto]
                 : linhasDoTexto);
         }
 

@@ -148,7 +148,7 @@ public static partial class EnderecoDeDestino
             for (var i = 0; i < 4; i++)
             {
                 var octeto = int.Parse(ip.Groups[i + 1].ValueSpan, NumberStyles.None, CultureInfo.InvariantCulture);
-                if (octeto > MaiorPortaCom)
+                if (octeto > byte.MaxValue)
                 {
                     return false;
                 }
@@ -225,17 +225,17 @@ public static partial class EnderecoDeDestino
         // The type is compared exactly, so "windows" counts as an unknown type.
         return tipo switch
         {
-            "WINDOWS" => destinoNormalizado.Length > TamanhoMaximoDoDestino
+            TiposDeDestino.Windows => destinoNormalizado.Length > TamanhoMaximoDoDestino
                                               || destinoNormalizado.Any(char.IsControl)
                 ? $"O nome da impressora do Windows tem de 1 a {TamanhoMaximoDoDestino} caracteres, " +
                   "sem caractere de controle."
                 : null,
-            "SERIAL" => TentarLerSerial(destinoNormalizado, out _)
+            TiposDeDestino.Serial => TentarLerSerial(destinoNormalizado, out _)
                 ? null
                 : $"Destino serial fora da regra: \"{destinoNormalizado}\". Use COM1 a COM255, " +
                   $"e velocidade de {VelocidadeSerialMinima} a {VelocidadeSerialMaxima} " +
                   "(COM3 ou COM3:9600).",
-            "REDE" => TentarLerRede(destinoNormalizado, out _)
+            TiposDeDestino.Rede => TentarLerRede(destinoNormalizado, out _)
                 ? null
                 : $"Destino de rede fora da regra: \"{destinoNormalizado}\". Só endereço da rede da " +
                   "loja (10.x, 172.16 a 172.31, 192.168.x, 169.254.x, 127.x) ou nome terminado em " +

@@ -19,12 +19,12 @@ public static class ConferenciaDaApi
         // The null check and the blank check share one failure code, so a missing, unreadable or
         // empty api field all reach the page as DADOS_INVALIDOS and never as a refusal.
         if (!Envelope.TentarLerDados(pedido, out PedidoDeConferenciaDaApi? entrada) || string.IsNullOrWhiteSpace(entrada.Api))
-            return Envelope.Falha(pedido.Id, "DADOS_INVALIDOS", "Informe o endereço da API (api).");
+            return Envelope.Falha(pedido.Id, CodigosDeErro.DadosInvalidos, "Informe o endereço da API (api).");
 
         // Only a well-formed address reaches this check, so API_NAO_PERMITIDA always means the
         // address was read but is not allowed; the page can tell the two cases apart by code.
         if (!Enderecos.ApiPermitida(entrada.Api, apiPermitidas))
-            return Envelope.Falha(pedido.Id, "API_NAO_PERMITIDA", MensagemDeRecusa(entrada.Api));
+            return Envelope.Falha(pedido.Id, CodigosDeErro.ApiNaoPermitida, MensagemDeRecusa(entrada.Api));
 
         return Envelope.Sucesso(pedido.Id, new RespostaDeConferenciaDaApi(true));
     }

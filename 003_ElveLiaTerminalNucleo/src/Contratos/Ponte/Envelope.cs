@@ -209,7 +209,7 @@ public static class Envelope
     {
         // Every envelope refusal uses the same code and message, so the page cannot tell which
         // rule failed; only the presence of the id differs.
-        return new LeituraDoEnvelope(null, Falha(id, "ENVELOPE_DESCONHECIDO", MensagemDeEnvelopeDesconhecido));
+        return new LeituraDoEnvelope(null, Falha(id, CodigosDeErro.EnvelopeDesconhecido, MensagemDeEnvelopeDesconhecido));
     }
 }
 
