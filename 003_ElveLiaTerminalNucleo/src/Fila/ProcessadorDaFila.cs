@@ -31,9 +31,7 @@ public sealed class ProcessadorDaFila
     private readonly SemaphoreSlim _travaDoServidor = new(1, 1);
     private readonly List<ImpressoraEmServico> _impressoras = [];
     private readonly Lock _travaDasConfirmacoes = new();
-    private readonly Dictionary<string, string> _confirmacoes = new(StringComparer.OrdinalIgnoreCase)
-    {
-    };
+    private readonly Dictionary<string, string> _confirmacoes = new(StringComparer.OrdinalIgnoreCase);
     private DateTimeOffset? _ultimoContato;
     /// <summary>
     /// This starts at long.MinValue so the first SincronizarVinculo with a link sees a new
@@ -71,9 +69,7 @@ public sealed class ProcessadorDaFila
         _relogio = relogio;
         _registro = registro;
         _opcoes = opcoes;
-        _armazemDeConfirmacoes = confirmacoes ?? new ConfirmacoesEmMemoria
-        {
-        };
+        _armazemDeConfirmacoes = confirmacoes ?? new ConfirmacoesEmMemoria();
         _maquina = maquina;
         // Only the first MaximoDeConfirmacoesPendentes saved confirmations are loaded. Duplicates
         // keep the first printer.
@@ -253,25 +249,24 @@ public sealed class ProcessadorDaFila
                     [],
                     _vinculo.MotivoSemVinculo);
             }
-            string versao = _opcoes.Versao;
-            bool rodando = true;
-            string? identificador = _vinculo.Identificador;
-            string? loja = _loja;
-            string situacao = _situacao;
-            DateTimeOffset? contato = _ultimoContato;
             // UTC time in ISO 8601 with a Z suffix, using the invariant culture so the format does
             // not depend on the machine.
-            string? ultimoContato = contato?.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-            ServidorNoEstado servidor = new(situacao, ultimoContato);
-            List<ImpressoraNoEstado> impressoras = [];
-            impressoras.AddRange(_impressoras.Select(i => new ImpressoraNoEstado(
+            string? ultimoContato = _ultimoContato?.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            List<ImpressoraNoEstado> impressoras = [.. _impressoras.Select(i => new ImpressoraNoEstado(
                 i.Id,
                 i.Configuracao.Nome,
                 i.Configuracao.DestinoTipo ?? string.Empty,
                 i.Configuracao.Destino ?? string.Empty,
                 i.FalhasSeguidas > 0 || i.EmEspera is not null ? SituacoesDaImpressora.Falhando : SituacoesDaImpressora.Ok,
-                i.UltimoErro)));
-            return new EstadoDoAgente(versao, rodando, identificador, loja, servidor, impressoras, null);
+                i.UltimoErro))];
+            return new EstadoDoAgente(
+                _opcoes.Versao,
+                Vinculado: true,
+                _vinculo.Identificador,
+                _loja,
+                new ServidorNoEstado(_situacao, ultimoContato),
+                impressoras,
+                null);
         }
     }
 

@@ -66,7 +66,7 @@ public static class RetratoDaMaquina
         // same fingerprint. Unit and record separators keep fields and printers from running
         // together.
         partes.AddRange(pedido.ImpressorasWindows.Select(
-            i => $"{i.Nome}\u001F{i.Porta}\u001F{i.Driver}\u001F{(i.Padrao != false ? 1 : 0)}"));
+            i => $"{i.Nome}\u001F{i.Porta}\u001F{i.Driver}\u001F{(i.Padrao ? 1 : 0)}"));
         return string.Join('\u001E', partes);
     }
 

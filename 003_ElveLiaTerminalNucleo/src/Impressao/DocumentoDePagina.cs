@@ -17,7 +17,7 @@ public sealed record DocumentoDePagina(
     /// <summary>A forma da linha <paramref name="linha"/> da via <paramref name="via"/>, ou a texto puro.</summary>
     public EstiloDaLinha EstiloDe(int via, int linha)
     {
-        var estilos = this.Estilos;
+        var estilos = Estilos;
         // A missing style list, or one shorter than the lines, yields plain text (default) instead
         // of an error. Negative indices are not handled here.
         if (estilos is null || via >= estilos.Count || linha >= estilos[via].Count)
