@@ -1,7 +1,7 @@
 namespace ElveLia.Terminal.Nucleo.Fila;
 
 /// <summary>
-/// Codigos de erro que o servidor devolve na chave <c>error</c>.
+/// Codigos de erro que o servidor devolve na chave <c>erro</c>.
 /// </summary>
 public static class CodigosDoServidor
 {

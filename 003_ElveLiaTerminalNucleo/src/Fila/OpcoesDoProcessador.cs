@@ -32,10 +32,10 @@ public sealed record OpcoesDoProcessador
     /// <summary>Quanto esperar antes de ver de novo se o pedido ja foi lancado.</summary>
     public TimeSpan IntervaloDoAcompanhamento { get; init; } = TimeSpan.Zero;
 
-    /// <summary>Quantas chaves a fila deixa na pasta de pendentes do agente.</summary>
+    /// <summary>Quantos trabalhos cada leitura da fila de uma impressora pede ao servidor.</summary>
     public int LimiteDaFila { get; init; } = 10;
 
-    /// <summary>Quantas confirmacoes o sistema pode destravar na mesma recarga; o teto do contrato.</summary>
+    /// <summary>Quantas confirmacoes pendentes o agente guarda, no maximo.</summary>
     public int MaximoDeConfirmacoesPendentes { get; init; } = 100;
 }
 
