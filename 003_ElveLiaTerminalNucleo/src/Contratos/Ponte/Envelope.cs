@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using ElveLia.Terminal.Nucleo.Comum;
 
 namespace ElveLia.Terminal.Nucleo.Contratos.Ponte;
@@ -8,12 +9,12 @@ namespace ElveLia.Terminal.Nucleo.Contratos.Ponte;
 public sealed record PedidoDaPonte(
     string Id,
     string Tipo,
-    [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] JsonElement? Dados)
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] JsonElement? Dados)
 {
     /// <summary>
     /// Versão do envelope. Sai como o primeiro campo do json.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyOrder(-1)]
+    [JsonPropertyOrder(-1)]
     public int Wss => Envelope.Versao;
 }
 
@@ -26,10 +27,10 @@ public sealed record RespostaDaPonte
     public string? Id { get; init; }
     public bool Ok { get; init; }
 
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public JsonElement? Dados { get; init; }
 
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ErroDaPonte? Erro { get; init; }
 }
 

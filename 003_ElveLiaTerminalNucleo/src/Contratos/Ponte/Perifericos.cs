@@ -4,5 +4,5 @@ namespace ElveLia.Terminal.Nucleo.Contratos.Ponte;
 /// Lists the Windows printers and serial ports found; either list may be empty.
 /// </summary>
 public sealed record Perifericos(
-    System.Collections.Generic.IReadOnlyList<ImpressoraDoWindows> ImpressorasWindows,
-    System.Collections.Generic.IReadOnlyList<PortaSerial> PortasSerial);
+    IReadOnlyList<ImpressoraDoWindows> ImpressorasWindows,
+    IReadOnlyList<PortaSerial> PortasSerial);
