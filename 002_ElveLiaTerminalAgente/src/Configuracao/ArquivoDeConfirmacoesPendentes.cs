@@ -14,7 +14,7 @@ public sealed class ArquivoDeConfirmacoesPendentes : IArmazemDeConfirmacoes
 {
     public const string NomeDoArquivo = "confirmacoes-pendentes.json";
     /// <summary>
-    /// Cap passed to the reader; the shown code does not cap the list when writing.
+    /// Cap passed to the reader; writing does not cap the list.
     /// </summary>
     public const int Maximo = 100;
 

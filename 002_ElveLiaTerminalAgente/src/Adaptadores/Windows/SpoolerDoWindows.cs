@@ -280,7 +280,7 @@ internal static class SpoolerDoWindows
 
             var info = Marshal.PtrToStructure<JobInfo1>(buffer);
             return new LeituraDoSpooler(
-                (SituacaoNoSpooler)(int)info.Status,
+                (SituacaoNoSpooler)info.Status,
                 Marshal.PtrToStringUni(info.PStatus));
         }
         finally
