@@ -18,7 +18,7 @@ public sealed class ArquivoDaMaquina : IFonteDaMaquina
         _log = log;
     }
 
-    public string Caminho => Path.Combine(_opcoes.PastaDeDados, "maquina.json");
+    public string Caminho => Path.Combine(_opcoes.PastaDeDados, FormatoDoArquivoDaMaquina.NomeDoArquivo);
 
     /// <summary>
     /// Printers are listed from the spooler on each call; only the name comes from the file.
@@ -38,7 +38,7 @@ public sealed class ArquivoDaMaquina : IFonteDaMaquina
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            _log.LogWarning(e, "Nao foi possivel ler {Arquivo}: o nome deste PDV nao vai ao servidor.", "maquina.json");
+            _log.LogWarning(e, "Nao foi possivel ler {Arquivo}: o nome deste PDV nao vai ao servidor.", FormatoDoArquivoDaMaquina.NomeDoArquivo);
             return null;
         }
     }

@@ -71,10 +71,10 @@ public sealed class AtendenteDaPonte
     {
         return motivo switch
         {
-            MotivoDoEnvio.DestinoInexistente => "DESTINO_INEXISTENTE",
-            MotivoDoEnvio.TempoEsgotado      => "TEMPO_ESGOTADO",
-            MotivoDoEnvio.DadosInvalidos     => "DADOS_INVALIDOS",
-            _                                => "IMPRESSORA_FALHOU",
+            MotivoDoEnvio.DestinoInexistente => CodigosDeErro.DestinoInexistente,
+            MotivoDoEnvio.TempoEsgotado => CodigosDeErro.TempoEsgotado,
+            MotivoDoEnvio.DadosInvalidos => CodigosDeErro.DadosInvalidos,
+            _ => CodigosDeErro.ImpressoraFalhou,
         };
     }
 
@@ -92,27 +92,27 @@ public sealed class AtendenteDaPonte
             // running when a newer app sends requests this agent lacks.
             return pedido.Tipo switch
             {
-                "agente.estado" => Envelope.Sucesso(
+                TiposDaPonte.AgenteEstado => Envelope.Sucesso(
                     pedido.Id,
                     processador.ObterEstado()),
 
-                "agente.vincular" => await VincularAsync(pedido, ct).ConfigureAwait(false),
+                TiposDaPonte.AgenteVincular => await VincularAsync(pedido, ct).ConfigureAwait(false),
 
-                "agente.recarregar" => await RecarregarAsync(pedido, ct).ConfigureAwait(false),
+                TiposDaPonte.AgenteRecarregar => await RecarregarAsync(pedido, ct).ConfigureAwait(false),
 
-                "agente.reiniciar" => Reiniciar(pedido),
+                TiposDaPonte.AgenteReiniciar => Reiniciar(pedido),
 
-                "agente.conferir_api" => ConferenciaDaApi.Atender(pedido, opcoes.ApiPermitidas),
+                TiposDaPonte.AgenteConferirApi => ConferenciaDaApi.Atender(pedido, opcoes.ApiPermitidas),
 
-                "perifericos.listar" => Envelope.Sucesso(
+                TiposDaPonte.PerifericosListar => Envelope.Sucesso(
                     pedido.Id,
                     ListarPerifericos()),
 
-                "impressora.testar_local" => await TestarLocalAsync(pedido, ct).ConfigureAwait(false),
+                TiposDaPonte.ImpressoraTestarLocal => await TestarLocalAsync(pedido, ct).ConfigureAwait(false),
 
-                "balanca.ler" => await LerBalancaAsync(pedido, ct).ConfigureAwait(false),
+                TiposDaPonte.BalancaLer => await LerBalancaAsync(pedido, ct).ConfigureAwait(false),
 
-                _ => Envelope.Falha(pedido.Id, "TIPO_DESCONHECIDO",
+                _ => Envelope.Falha(pedido.Id, CodigosDeErro.TipoDesconhecido,
                     $"Este ElveLia Terminal não conhece o pedido \"{pedido.Tipo}\". Atualize o ElveLia Terminal."),
             };
         }
@@ -121,7 +121,7 @@ public sealed class AtendenteDaPonte
             // Only cancellation of this caller's token maps to a timeout; an
             // OperationCanceledException raised for another reason falls through to the generic
             // handler and is logged as an internal error.
-            return Envelope.Falha(pedido.Id, "TEMPO_ESGOTADO", "O agente não terminou a tempo.");
+            return Envelope.Falha(pedido.Id, CodigosDeErro.TempoEsgotado, "O agente não terminou a tempo.");
         }
         catch (Exception ex)
         {
@@ -129,7 +129,7 @@ public sealed class AtendenteDaPonte
             // so one bad request never takes the agent down.
             log.LogError(ex, "Falha ao atender {Tipo}.", pedido.Tipo);
 
-            return Envelope.Falha(pedido.Id, "ERRO_INTERNO",
+            return Envelope.Falha(pedido.Id, CodigosDeErro.ErroInterno,
                 "O agente falhou ao atender o pedido. Veja o log do serviço ElveLiaTerminalAgente.");
         }
     }
@@ -167,15 +167,15 @@ public sealed class AtendenteDaPonte
                 Envelope.Sucesso(pedido.Id, new RespostaDeRecarga(resultado.Impressoras, resultado.Balancas)),
 
             DesfechoDoServidor.TerminalRevogado =>
-                Envelope.Falha(pedido.Id, "SERVIDOR_RECUSOU",
+                Envelope.Falha(pedido.Id, CodigosDeErro.ServidorRecusou,
                     "O servidor diz que este terminal foi revogado. Ative o terminal e vincule o agente de novo."),
 
             DesfechoDoServidor.CredencialRecusada =>
-                Envelope.Falha(pedido.Id, "SERVIDOR_RECUSOU",
+                Envelope.Falha(pedido.Id, CodigosDeErro.ServidorRecusou,
                     $"O servidor recusou a credencial do agente (HTTP {resultado.Status}). Vincule o agente de novo."),
 
             _ =>
-                Envelope.Falha(pedido.Id, "SERVIDOR_FORA",
+                Envelope.Falha(pedido.Id, CodigosDeErro.ServidorFora,
                     "O agente não conseguiu falar com o servidor. Confira a internet e tente de novo."),
         };
     }
@@ -285,7 +285,7 @@ public sealed class AtendenteDaPonte
         {
             return Envelope.Falha(
                 pedido.Id,
-                "PROTOCOLO_DESCONHECIDO",
+                CodigosDeErro.ProtocoloDesconhecido,
                 $"Este ElveLia Terminal não conhece o protocolo \"{dados.Protocolo}\". Atualize o ElveLia Terminal.");
         }
 
@@ -303,12 +303,12 @@ public sealed class AtendenteDaPonte
         // Only a reading reported by the reader is returned, always labelled stable; otherwise the
         // reader's own code and message are passed through.
         return resultado.Leitura is { } leitura
-            ? Envelope.Sucesso(pedido.Id, new RespostaDeLeituraDaBalanca("ESTAVEL", leitura.Kg))
+            ? Envelope.Sucesso(pedido.Id, new RespostaDeLeituraDaBalanca(LeituraDaBalanca.SituacaoEstavel, leitura.Kg))
             : Envelope.Falha(pedido.Id, resultado.Codigo, resultado.Mensagem);
     }
 
     private static RespostaDaPonte DadosInvalidos(PedidoDaPonte pedido, string mensagem)
     {
-        return Envelope.Falha(pedido.Id, "DADOS_INVALIDOS", mensagem);
+        return Envelope.Falha(pedido.Id, CodigosDeErro.DadosInvalidos, mensagem);
     }
 }

@@ -1,6 +1,8 @@
 using System.Text.Json;
+using ElveLia.Terminal.Nucleo.Balanca;
 using ElveLia.Terminal.Nucleo.Comum;
 using ElveLia.Terminal.Nucleo.Contratos.Ponte;
+using ElveLia.Terminal.Nucleo.Impressao;
 
 namespace ElveLia.Terminal.Agente.Servicos;
 
@@ -16,10 +18,10 @@ public static class Diagnostico
         ["perifericos"] = (TiposDaPonte.PerifericosListar, new(), new()),
         ["impressora"] = (TiposDaPonte.ImpressoraTestarLocal,
             new() { ["--tipo"] = "destino_tipo", ["--destino"] = "destino", ["--perfil"] = "perfil", ["--largura"] = "largura_mm" },
-            new() { ["perfil"] = "ESCPOS" }),
+            new() { ["perfil"] = PerfisDeImpressora.EscPos }),
         ["balanca"] = (TiposDaPonte.BalancaLer,
             new() { ["--porta"] = "porta", ["--protocolo"] = "protocolo", ["--velocidade"] = "velocidade" },
-            new() { ["protocolo"] = "TOLEDO_PRT5" }),
+            new() { ["protocolo"] = ProtocoloToledoPrt5.NomeDoProtocolo }),
     };
 
     /// <summary>O pedido da forma pedida; forma ou opção desconhecida lança <see cref="ArgumentException"/>.</summary>

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using ElveLia.Terminal.Agente.Adaptadores.Windows;
 using ElveLia.Terminal.Nucleo.Balanca;
 using ElveLia.Terminal.Nucleo.Comum;
+using ElveLia.Terminal.Nucleo.Contratos.Ponte;
 using ElveLia.Terminal.Nucleo.Impressao;
 
 namespace ElveLia.Terminal.Agente.Adaptadores.Balanca;
@@ -41,7 +42,7 @@ public sealed class LeitorSerialDeBalanca : ILeitorDeBalanca
             !PortasSeriais.Existe(nome))
         {
             return ResultadoDaConsulta.Falha(
-                "PORTA_INEXISTENTE",
+                CodigosDeErro.PortaInexistente,
                 $"A porta {nome} não existe neste computador.");
         }
 
@@ -83,14 +84,14 @@ public sealed class LeitorSerialDeBalanca : ILeitorDeBalanca
         {
             // A porta aberta por outro programa responde com acesso negado.
             return ResultadoDaConsulta.Falha(
-                "PORTA_EM_USO",
+                CodigosDeErro.PortaEmUso,
                 $"Outro programa está usando a porta {porta}. Não é defeito da balança.");
         }
-        catch (System.IO.IOException ex)
+        catch (IOException ex)
         {
             _log.LogWarning("O Windows recusou abrir {Porta}: {Erro}", porta, ex.Message);
             return ResultadoDaConsulta.Falha(
-                "PORTA_FALHOU",
+                CodigosDeErro.PortaFalhou,
                 $"O Windows recusou abrir a porta {porta}: {ex.Message}");
         }
         catch (ArgumentException)
@@ -98,7 +99,7 @@ public sealed class LeitorSerialDeBalanca : ILeitorDeBalanca
             // SerialPort rejects some names with ArgumentException; this is reported as a missing
             // port.
             return ResultadoDaConsulta.Falha(
-                "PORTA_INEXISTENTE",
+                CodigosDeErro.PortaInexistente,
                 $"A porta {porta} não existe neste computador.");
         }
 
@@ -108,11 +109,11 @@ public sealed class LeitorSerialDeBalanca : ILeitorDeBalanca
                 .ConsultarAsync(protocolo, new CanalSerial(serial), ct)
                 .ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is System.IO.IOException or InvalidOperationException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
         {
             // A porta que some no meio da leitura volta como falha da porta.
             return ResultadoDaConsulta.Falha(
-                "PORTA_FALHOU",
+                CodigosDeErro.PortaFalhou,
                 $"A porta {porta} falhou durante a leitura: {ex.Message}");
         }
     }

@@ -15,7 +15,7 @@ public sealed class DestinoSerial : IDestinoDeImpressao
     /// </summary>
     public static readonly TimeSpan LimiteDeEscrita = TimeSpan.FromSeconds(10);
 
-    public string Tipo => "SERIAL";
+    public string Tipo => TiposDeDestino.Serial;
 
     public Task<ResultadoDoEnvio> EnviarAsync(string destino, byte[] dados, CancellationToken ct)
     {

@@ -25,7 +25,7 @@ public sealed class DestinoWindows : IDestinoDeImpressao
         _log = log;
     }
 
-    public string Tipo => "WINDOWS";
+    public string Tipo => TiposDeDestino.Windows;
 
     public async Task<ResultadoDoEnvio> EnviarAsync(string destino, byte[] dados, CancellationToken ct)
     {

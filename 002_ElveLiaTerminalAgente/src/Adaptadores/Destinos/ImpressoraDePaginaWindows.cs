@@ -224,7 +224,7 @@ public sealed class ImpressoraDePaginaWindows : ISpoolerDePagina
         {
             var ultimo = Marshal.GetLastPInvokeError();
             // Some failures leave no last error, and code 0 would make an empty Win32Exception.
-            throw new Win32Exception(ultimo == 0 ? 1801 : ultimo); // 1801: nome de impressora inválido
+            throw new Win32Exception(ultimo == 0 ? SpoolerDoWindows.ErroDeImpressoraInexistente : ultimo);
         }
 
         var fonte = IntPtr.Zero;
