@@ -44,11 +44,11 @@ internal sealed class JanelaPrincipal : Form, IAtendenteDaJanela
     private bool _comecarNaBandeja;
     private bool _iniciada;             // voltar da bandeja não navega duas vezes
 
-    private System.Threading.RegisteredWaitHandle? _esperaDoPedidoParaMostrar;
+    private RegisteredWaitHandle? _esperaDoPedidoParaMostrar;
 
     private long _ultimoAtalhoDaTelaCheia;
 
-    public JanelaPrincipal(ConfiguracaoDaJanela configuracao, ConferenciaDeOrigem origens, Func<IAtendenteDaJanela, RoteadorDeMensagens> criarRoteador, ClienteDoPipe pipe, System.Threading.EventWaitHandle pedidoParaMostrar)
+    public JanelaPrincipal(ConfiguracaoDaJanela configuracao, ConferenciaDeOrigem origens, Func<IAtendenteDaJanela, RoteadorDeMensagens> criarRoteador, ClienteDoPipe pipe, EventWaitHandle pedidoParaMostrar)
     {
         _configuracao = configuracao;
         _origens = origens;
@@ -79,10 +79,10 @@ internal sealed class JanelaPrincipal : Form, IAtendenteDaJanela
         };
         // The callback runs on a thread-pool thread, so it only queues MostrarDaBandeja onto the
         // UI thread; without a handle BeginInvoke would throw, so the request is dropped.
-        _esperaDoPedidoParaMostrar = System.Threading.ThreadPool.RegisterWaitForSingleObject(
+        _esperaDoPedidoParaMostrar = ThreadPool.RegisterWaitForSingleObject(
             pedidoParaMostrar,
             (_, _) => { if (!IsDisposed && IsHandleCreated) { BeginInvoke(new Action(MostrarDaBandeja)); } },
-            null, System.Threading.Timeout.Infinite, false);
+            null, Timeout.Infinite, false);
     }
 
     protected override void SetVisibleCore(bool value)
@@ -466,7 +466,7 @@ internal sealed class JanelaPrincipal : Form, IAtendenteDaJanela
     {
         // WinForms drops these styles with FormBorderStyle.None; keeping them lets the taskbar
         // minimise and the system menu work.
-        get { var p = base.CreateParams; p.Style |= 0x20000 | 0x80000; return p; }   // WS_MINIMIZEBOX | WS_SYSMENU
+        get { var p = base.CreateParams; p.Style |= WsMinimizeBox | WsSysMenu; return p; }
     }
 
     protected override void WndProc(ref Message m)

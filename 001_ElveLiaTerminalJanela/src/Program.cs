@@ -16,7 +16,7 @@ internal static class Program
 		ConfiguracaoDaJanela configuracao;
 		try
 		{
-			var arquivoLocal = System.IO.Path.Combine(
+			var arquivoLocal = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 				"ElveLia",
 				"Terminal",
@@ -25,9 +25,9 @@ internal static class Program
 			// so a broken file never takes the mutex.
 			configuracao = ConfiguracaoDaJanela.Carregar(AppContext.BaseDirectory, args, arquivoLocal);
 		}
-		catch (Exception ex) when (ex is System.IO.IOException
+		catch (Exception ex) when (ex is IOException
 			or System.Text.Json.JsonException
-			or System.IO.InvalidDataException
+			or InvalidDataException
 			or ArgumentException
 			or UnauthorizedAccessException)
 		{

@@ -122,7 +122,7 @@ internal sealed class IconeDaBandeja : IDisposable
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the menu items
             // and NotifyIcon require.
             RespostaDaPonte resposta = await _pipe
-                .PerguntarAsync(NovoPedido("agente.estado"), TempoDoPipe, CancellationToken.None)
+                .PerguntarAsync(NovoPedido(TiposDaPonte.AgenteEstado), TempoDoPipe, CancellationToken.None)
                 .ConfigureAwait(true);
 
             (string servidor, string impressoras) =
@@ -161,7 +161,7 @@ internal sealed class IconeDaBandeja : IDisposable
         try
         {
             RespostaDaPonte resposta = await _pipe
-                .PerguntarAsync(NovoPedido("agente.reiniciar"), TempoDoPipe, CancellationToken.None)
+                .PerguntarAsync(NovoPedido(TiposDaPonte.AgenteReiniciar), TempoDoPipe, CancellationToken.None)
                 .ConfigureAwait(true);
 
             // A response with Ok false but no Erro falls back to the generic message.
@@ -196,7 +196,7 @@ internal sealed class IconeDaBandeja : IDisposable
     {
         // Anything other than a JSON object, such as null or an array, counts as unknown state,
         // and Compor receives null.
-        if (!resposta.Ok || resposta.Dados is not { ValueKind: System.Text.Json.JsonValueKind.Object } dados)
+        if (!resposta.Ok || resposta.Dados is not { ValueKind: JsonValueKind.Object } dados)
         {
             return null;
         }
@@ -207,7 +207,7 @@ internal sealed class IconeDaBandeja : IDisposable
             // and keep the last text.
             return dados.Deserialize<EstadoDoAgente>(OpcoesJson.Padrao);
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             return null;
         }

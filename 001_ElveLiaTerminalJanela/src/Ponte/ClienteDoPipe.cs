@@ -48,7 +48,7 @@ internal sealed class ClienteDoPipe
 		// Só falamos com um pipe cujo dono seja SYSTEM, Administradores ou o SID deste
 		// usuário; qualquer outro é estranho.
 		if (!DonoConfiavel(pipe))
-			return Envelope.Falha(pedido.Id, "AGENTE_FORA",
+			return Envelope.Falha(pedido.Id, CodigosDeErro.AgenteFora,
 				"O pipe do agente não pertence ao serviço do ElveLia Terminal.");
 
 		// Write and read share the same linked token, so the whole exchange, not each step, fits
@@ -58,19 +58,19 @@ internal sealed class ClienteDoPipe
 		{
 			await LinhaDoEnvelope.EscreverAsync(pipe, Envelope.Serializar(pedido), limite.Token)
 				.ConfigureAwait(false);
-			var resposta_linha = await LinhaDoEnvelope.LerAsync(pipe, limite.Token).ConfigureAwait(false);
-			var lida = Envelope.LerResposta(resposta_linha);
+			var linhaDaResposta = await LinhaDoEnvelope.LerAsync(pipe, limite.Token).ConfigureAwait(false);
+			var lida = Envelope.LerResposta(linhaDaResposta);
 
 			// Um id diferente do pedido é falha de infraestrutura, nunca resultado de negócio.
 			resposta = lida is not null && string.Equals(lida.Id, pedido.Id, StringComparison.Ordinal)
 				? lida
-				: Envelope.Falha(pedido.Id, "ERRO_INTERNO", "O agente respondeu algo que a janela não entendeu.");
+				: Envelope.Falha(pedido.Id, CodigosDeErro.ErroInterno, "O agente respondeu algo que a janela não entendeu.");
 		}
 		catch (OperationCanceledException) when (!ct.IsCancellationRequested)
 		{
 			// Only the internal timeout turns into TEMPO_ESGOTADO; cancellation by the caller
 			// still propagates.
-			resposta = Envelope.Falha(pedido.Id, "TEMPO_ESGOTADO", "O agente não respondeu a tempo.");
+			resposta = Envelope.Falha(pedido.Id, CodigosDeErro.TempoEsgotado, "O agente não respondeu a tempo.");
 		}
 		catch (Exception ex) when (ex is IOException or InvalidDataException)
 		{
@@ -103,5 +103,5 @@ internal sealed class ClienteDoPipe
 	}
 
 	private static RespostaDaPonte AgenteFora(string id) =>
-		Envelope.Falha(id, "AGENTE_FORA", "O serviço do ElveLia Terminal não está respondendo neste computador.");
+		Envelope.Falha(id, CodigosDeErro.AgenteFora, "O serviço do ElveLia Terminal não está respondendo neste computador.");
 }

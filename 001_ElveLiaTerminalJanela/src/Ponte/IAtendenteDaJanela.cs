@@ -1,7 +1,7 @@
 namespace ElveLia.Terminal.Janela.Ponte;
 
 /// <summary>
-/// O Despachante enxerga a janela pelo que ela oferece à web; o que de fato
+/// O roteador de mensagens enxerga a janela pelo que ela oferece à web; o que de fato
 /// acontece com a forma da tela acontece na janela, não no pipe.
 /// </summary>
 internal interface IAtendenteDaJanela

@@ -32,8 +32,8 @@ internal sealed class RoteadorDeMensagens
 	/// </summary>
 	public static TimeSpan TempoPara(string tipo) => tipo switch
 	{
-		"balanca.ler" => TimeSpan.FromSeconds(3.5),
-		"impressora.testar_local" => TimeSpan.FromSeconds(38),
+		TiposDaPonte.BalancaLer => TimeSpan.FromSeconds(3.5),
+		TiposDaPonte.ImpressoraTestarLocal => TimeSpan.FromSeconds(38),
 		_ => TimeSpan.FromSeconds(4.5),
 	};
 
@@ -47,11 +47,11 @@ internal sealed class RoteadorDeMensagens
 
 		switch (pedido.Tipo)
 		{
-			case "terminal.estado":
+			case TiposDaPonte.TerminalEstado:
 				// The status asks the agent under a fresh id, not the page's, because
 				// ClienteDoPipe rejects replies whose id differs from the one sent.
 				var resposta = await _pipe.PerguntarAsync(
-					new PedidoDaPonte(Guid.NewGuid().ToString("N"), "agente.estado", null),
+					new PedidoDaPonte(Guid.NewGuid().ToString("N"), TiposDaPonte.AgenteEstado, null),
 					TempoDoEstado,
 					ct).ConfigureAwait(true);
 				// Window status is always returned; an agent failure only leaves Agente null
@@ -63,50 +63,50 @@ internal sealed class RoteadorDeMensagens
 
 			// These types are reserved for the agent side, so they are refused here even though
 			// the default branch would forward them.
-			case "agente.estado":
-			case "agente.reiniciar":
-				return Envelope.Falha(pedido.Id, "TIPO_DESCONHECIDO",
+			case TiposDaPonte.AgenteEstado:
+			case TiposDaPonte.AgenteReiniciar:
+				return Envelope.Falha(pedido.Id, CodigosDeErro.TipoDesconhecido,
 					$"O pedido \"{pedido.Tipo}\" não é da página.");
 
-			case "janela.tela_cheia":
+			case TiposDaPonte.JanelaTelaCheia:
 				if (!Envelope.TentarLerDados<PedidoDeTelaCheia>(pedido, out var telaCheia))
-					return Envelope.Falha(pedido.Id, "DADOS_INVALIDOS",
+					return Envelope.Falha(pedido.Id, CodigosDeErro.DadosInvalidos,
 						"O pedido de tela cheia veio num formato que o Terminal não entende.");
 				return Envelope.Sucesso(pedido.Id, new RespostaDeTelaCheia(
 					_janela.DefinirTelaCheia(telaCheia.Ligada)));
 
 			// The success reply is returned before the window closes, so the page still receives
 			// it.
-			case "janela.fechar":
+			case TiposDaPonte.JanelaFechar:
 				_janela.FecharDepoisDeResponder();
 				return Envelope.Sucesso(pedido.Id, new RespostaDeFechamento(true));
 
-			case "janela.minimizar":
+			case TiposDaPonte.JanelaMinimizar:
 				_janela.Minimizar();
 				return Envelope.Sucesso(pedido.Id, new RespostaDeMinimizar(true));
 
-			case "janela.molde":
+			case TiposDaPonte.JanelaMolde:
 				// Molde irreconhecível é `DADOS_INVALIDOS` antes de a janela mudar de forma.
 				if (!Envelope.TentarLerDados<PedidoDeMolde>(pedido, out var molde)
 					|| MoldeDaJanela.Ler(molde.Molde) is not { } nomeMolde)
-					return Envelope.Falha(pedido.Id, "DADOS_INVALIDOS",
+					return Envelope.Falha(pedido.Id, CodigosDeErro.DadosInvalidos,
 						"O molde da janela tem de ser \"cima\", \"baixo\" ou \"normal\".");
 				return Envelope.Sucesso(pedido.Id, new RespostaDeMolde(
 					_janela.DefinirMolde(nomeMolde)));
 
-			case "janela.sem_borda":
+			case TiposDaPonte.JanelaSemBorda:
 				if (!Envelope.TentarLerDados<PedidoDeSemBorda>(pedido, out var semBorda)
 					|| semBorda.Ligada is not { } ligada)
-					return Envelope.Falha(pedido.Id, "DADOS_INVALIDOS",
+					return Envelope.Falha(pedido.Id, CodigosDeErro.DadosInvalidos,
 						"O pedido da borda da janela tem de dizer \"ligada\": true ou false.");
 				return Envelope.Sucesso(pedido.Id, new RespostaDeSemBorda(
 					_janela.DefinirSemBorda(ligada)));
 
-			case "janela.arrastar":
+			case TiposDaPonte.JanelaArrastar:
 				_janela.Arrastar();
 				return Envelope.Sucesso(pedido.Id, new RespostaDeArrasto(true));
 
-			case "janela.maximizar":
+			case TiposDaPonte.JanelaMaximizar:
 				return Envelope.Sucesso(pedido.Id, new RespostaDeMaximizar(_janela.AlternarMaximizar()));
 
 			// ConfigureAwait(true) resumes on the caller's context, which matters when the caller
